@@ -36,7 +36,7 @@ namespace PelreRa
 
             DateTime fromDate = DateTime.Today.AddDays(-14);
             DateTime toDate = DateTime.Today.AddMonths(3);
-            if (mRBSSysname.ToLower() == "zalvovoschool" && DateTime.Today < new DateTime(2019, 10, 16)) //Due to a SIMS/Apollo error the timetable type has been changed, but the timetable hasn't until 16/10/2019
+            if (mLANREROSysname.ToLower() == "zalvovoschool" && DateTime.Today < new DateTime(2019, 10, 16)) //Due to a SIMS/Apollo error the timetable type has been changed, but the timetable hasn't until 16/10/2019
             {
                 fromDate = new DateTime(2019, 9, 16);
             }
@@ -170,7 +170,7 @@ namespace PelreRa
             {
                 try
                 {
-                    if (mRBSSysname == "branovex" && DateTime.Today < new DateTime(2017, 9, 1) && x.Days.Element("Description").Value.StartsWith("0"))
+                    if (mLANREROSysname == "branovex" && DateTime.Today < new DateTime(2017, 9, 1) && x.Days.Element("Description").Value.StartsWith("0"))
                     { //If it's Monday of first week then SIMS will still have 0Mo etc., and we want that to be in the Week 1 different lessons (to appear greyed out).
                       //Continue is basically how we don't add the weeks 0Mo etc.
                         continue;
@@ -270,7 +270,7 @@ namespace PelreRa
                     }
                     catch (Exception)
                     {
-                        if (mRBSSysname != "somethinghere") logEntry("Couldn't find day for period '{0}' (eventID: {1}). This is normal if there has recently been a new timetable cycle in SIMS. If not, check the timetable has been applied correctly in SIMS.", period, blank);
+                        if (mLANREROSysname != "somethinghere") logEntry("Couldn't find day for period '{0}' (eventID: {1}). This is normal if there has recently been a new timetable cycle in SIMS. If not, check the timetable has been applied correctly in SIMS.", period, blank);
                     }
                     if (debugPeriods)
                     { try { logEntry("uniquePeriodNames: periodName: {0}, periodID: {1}, eventID: {2}, periodExists: {3}, dayName: {4}, startTime: {5}, endTime: {6}", period, periodID, blank, parsed, dayName, TimeSpan.Parse(x.Periods.Element("DefaultStartTime").Value), TimeSpan.Parse(x.Periods.Element("DefaultEndTime").Value)); } catch (Exception) { } }

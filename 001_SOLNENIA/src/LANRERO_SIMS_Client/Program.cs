@@ -11,25 +11,9 @@ using System.Threading;
 using System.Windows.Forms;
 using Microsoft.Win32;
 
-using PelreRa.LANREROTimetableAPI;
+using PelreRa.RBSTimetableAPI;
 
-using TPClassCoverSubject;
-using TPPersonSearcher;
-using TPPersonEntity;
-using CalendarEntity;
 using TPLoginProcess;
-using TPGroupHandler;
-using TPCalendarQuery;
-using TPCalendarHandler;
-using TPCalendar;
-using TPCurriculumEntity;
-using TPCovHandler;
-using TPCurriculumProcess;
-using TPGroupEntity;
-using TPCoverReporting;
-using TPCurriculumHandler;
-using TPCoverReportingEntity;
-using TPCoverEntity;
 using System.Reflection;
 
 namespace PelreRa
@@ -79,7 +63,7 @@ namespace PelreRa
         static int numWeeks = 0;
 
         // Connection to the timetable cover API
-        static LANREROTimetableAPI.TimetableClient client;
+        static RBSTimetableAPI.TimetableClient client;
 
         // This ensures that SSL connection is over TLS1.2.
         // The assembly resolver is for working with the other versions on TP SIMS .net library when loaded for us via SIMS
@@ -98,6 +82,12 @@ namespace PelreRa
                 }
 
                 if (assemblyFilename.Contains("XmlSerializers"))
+                {
+                    return null;
+                }
+
+                // Mono's Windows Forms probes for its optional UI Automation bridge
+                if (assemblyFilename.StartsWith("UIAutomation"))
                 {
                     return null;
                 }
@@ -137,6 +127,12 @@ namespace PelreRa
                 Environment.Exit(1);
             }
 
+            runSync(args);
+        }
+
+        // The sync itself, which Main runs once the build is known to be signed.
+        internal static void runSync(string[] args)
+        {
             logEntry("Running LANRERO SIMS Sync, version " + Application.ProductVersion);
 
             bool coverOnly = false;
@@ -368,7 +364,7 @@ namespace PelreRa
                 {
                     Dictionary<int, string> periodLANREROToSIMSMap = new Dictionary<int, string>();
                     Dictionary<string, int> SIMSToLANREROIdMap = new Dictionary<string, int>();
-                    List<PelreRa.LANREROTimetableAPI.Term> LANREROTerms = new List<PelreRa.LANREROTimetableAPI.Term>();
+                    List<PelreRa.RBSTimetableAPI.Term> LANREROTerms = new List<PelreRa.RBSTimetableAPI.Term>();
 
                     if (!coverOnly)
                     {
@@ -406,7 +402,7 @@ namespace PelreRa
                         }
 
                         logEntry("Running Timetable Models");
-                        List<PelreRa.LANREROTimetableAPI.Timetable> LANREROTimetableModels = new List<PelreRa.LANREROTimetableAPI.Timetable>();
+                        List<PelreRa.RBSTimetableAPI.Timetable> LANREROTimetableModels = new List<PelreRa.RBSTimetableAPI.Timetable>();
                         bool shouldSyncTimetablesModels = true;
                         try
                         {
@@ -539,13 +535,13 @@ namespace PelreRa
             }
         }
         #region Start up
-        internal static LANREROTimetableAPI.TimetableClient createClient()
+        internal static RBSTimetableAPI.TimetableClient createClient()
         {
-            LANREROTimetableAPI.TimetableClient client = null;
+            RBSTimetableAPI.TimetableClient client = null;
             // Build the client and enter the relevent details to get through the API's security
             try
             {
-                client = new LANREROTimetableAPI.TimetableClient();
+                client = new RBSTimetableAPI.TimetableClient();
             }
             // this exception appears most likely if the SIMS Client is installed to a 32 bit machine, but is compiled to run on 64 bit. 
             catch (Exception e)

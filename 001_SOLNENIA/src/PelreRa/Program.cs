@@ -122,6 +122,123 @@ namespace PelreRa
 
         }
 
+
+        static bool doTimetables(out List<Timetable> timetableModels, Dictionary<string, int> dayMap, Dictionary<int, string> periodIDtoDayMap)
+        {
+            timetableModels = new List<Timetable>();
+            XElement xModels;
+            try
+            {
+                xModels = XElement.Parse(runSIMSReport(mTimetableModelsReportName));
+            }
+            catch (System.Xml.XmlException)
+            {
+                logEntry("Error: Timetable Models not valid XML");
+                Console.WriteLine("No timetable models returned from SIMS");
+                return false;
+            }
+            foreach (XElement theModel in xModels.Descendants("Record").Where(e => e.Element("timetableID") != null))
+            {
+                Timetable aModel = new Timetable();
+                aModel.externalID = int.Parse(theModel.Element("timetableID").Value);
+                aModel.description = theModel.Element("timetableDescription").Value;
+                aModel.start = DateTime.Parse(theModel.Element("timetableStartDate").Value);
+                if (!string.IsNullOrWhiteSpace((string)theModel.Element("timetableEndDate")))
+                {
+                    aModel.end = DateTime.Parse(theModel.Element("timetableEndDate").Value);
+                }
+                timetableModels.Add(aModel);
+            }
+            if (!timetableDatesChanged(timetableModels) && !forceTimetableSync)
+            {
+                logEntry("Timetable Models unchanged (" + timetableModels.Count + " entries), not sending");
+                Console.WriteLine("\nTimetable Models unchanged");
+                return false;
+            }
+            try
+            {
+                Console.WriteLine("\nSending Timetable Models to API (" + timetableModels.Count + " entries)");
+                Console.WriteLine(client.SetTimetables(timetableModels));
+            }
+            catch (Exception)
+            {
+                client.Abort();
+                try
+                {
+                    client = createClient();
+                    client.Open();
+                    Console.WriteLine("\nSending Timetable Models to API (" + timetableModels.Count + " entries)");
+                    Console.WriteLine(client.SetTimetables(timetableModels));
+                }
+                catch (Exception e)
+                {
+                    if (e.InnerException != null)
+                    {
+                        Console.WriteLine("Error sending timetable models: " + e.InnerException.Message);
+                        logEntry("Error sending timetable models: " + e.InnerException.Message);
+                    }
+                    else
+                    {
+                        Console.WriteLine("Error sending timetable models: " + e.Message);
+                        logEntry("Error sending timetable models: " + e.Message);
+                    }
+                    Console.WriteLine("Closing in 10 seconds...");
+                    Thread.Sleep(10000);
+                    System.Environment.Exit(1);
+                }
+            }
+            return true;
+        }
+
+        static void doTimetabledClasses(List<Timetable> timetableModels, Dictionary<string, int> dayMap, Dictionary<int, string> periodIDtoDayMap, bool shouldSyncTimetablesModels)
+        {
+            // All models that have not ended when the models are synced, else only the model in effect today
+            List<Timetable> modelsToSend = timetableModels.Where(m => !(m.end < DateTime.Today) && (shouldSyncTimetablesModels || m.start <= DateTime.Today)).ToList();
+            if (timetableModels.Count == 0)
+            {
+                modelsToSend.Add(new Timetable() { externalID = 0, start = DateTime.Today });
+            }
+            foreach (Timetable model in modelsToSend)
+            {
+                HashSet<string> uniqueClasses;
+                List<Class> classes = getTimetable(model.start > DateTime.Today ? model.start : DateTime.Today, dayMap, out uniqueClasses, periodIDtoDayMap);
+                string sending = "Sending Timetable " + model.externalID + " to API (" + classes.Count + " entries, " + uniqueClasses.Count + " unique classes)";
+                try
+                {
+                    logEntry(sending);
+                    Console.WriteLine("\n" + sending);
+                    Console.WriteLine(client.SetClasses(model.externalID, classes));
+                }
+                catch (Exception)
+                {
+                    client.Abort();
+                    try
+                    {
+                        client = createClient();
+                        client.Open();
+                        logEntry(sending);
+                        Console.WriteLine("\n" + sending);
+                        Console.WriteLine(client.SetClasses(model.externalID, classes));
+                    }
+                    catch (Exception e)
+                    {
+                        if (e.InnerException != null)
+                        {
+                            Console.WriteLine("Error sending timetable: " + e.InnerException.Message);
+                            logEntry("Error sending timetable: " + e.InnerException.Message);
+                        }
+                        else
+                        {
+                            Console.WriteLine("Error sending timetable: " + e.Message);
+                            logEntry("Error sending timetable: " + e.Message);
+                        }
+                        Console.WriteLine("Closing in 10 seconds...");
+                        Thread.Sleep(10000);
+                        System.Environment.Exit(1);
+                    }
+                }
+            }
+        }
         
         public static bool IsParsableInteger(string theValue)
         {

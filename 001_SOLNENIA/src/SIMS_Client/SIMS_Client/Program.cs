@@ -143,8 +143,8 @@ namespace PelreRa
                     }
                 }
                 logEntry("Downloaded new version, checking it is signed...");
-                if (!isFileSignedByRBS(System.IO.Path.Combine(Application.StartupPath, "SIMSClient" + ourLatestClientTestVersion.ToString() + ".exe"))
-                    || !isFileSignedByRBS(System.IO.Path.Combine(Application.StartupPath, "Settings" + ourLatestClientTestVersion.ToString() + ".dll")))
+                if (!isFileSignedByLANRERO(System.IO.Path.Combine(Application.StartupPath, "SIMSClient" + ourLatestClientTestVersion.ToString() + ".exe"))
+                    || !isFileSignedByLANRERO(System.IO.Path.Combine(Application.StartupPath, "Settings" + ourLatestClientTestVersion.ToString() + ".dll")))
                 {
                     logEntry("The downloaded files are not signed, deleting...");
                     if (System.IO.File.Exists(System.IO.Path.Combine(Application.StartupPath, "SIMSClient" + ourLatestClientTestVersion.ToString() + ".exe")))
@@ -374,7 +374,7 @@ namespace PelreRa
                     }
                 }
                 logEntry("Downloaded new version, checking it is signed...");
-                if (!isFileSignedByRBS(System.IO.Path.Combine(Application.StartupPath, "NewClientConfig.exe")))
+                if (!isFileSignedByLANRERO(System.IO.Path.Combine(Application.StartupPath, "NewClientConfig.exe")))
                 {
                     logEntry("The downloaded file is not signed, deleting...");
                     try

@@ -719,7 +719,7 @@ namespace PelreRa
                                 }
                             }
                         }
-                        else if (Program.mRBSSysname == "somethinghere")
+                        else if (Program.mLANREROSysname == "somethinghere")
                         {
                             logEntry("Non Unique Class: period_descr '{0}', day name '{1}', class_code '{2}'", detail["period_descr"].ToString(), getSIMSDayName(detail["period_descr"].ToString()), detail["class_descr"].ToString());
                         }

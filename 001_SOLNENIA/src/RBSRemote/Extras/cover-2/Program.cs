@@ -2,14 +2,7 @@ namespace PelreRa
 {
     using PelreRa.RBSTimetableAPI;
     using SIMS.Entities;
-    using SIMS.Entities.CurriculumModels;
     using SIMS.Processes;
-    using SIMS.Processes.Curriculum;
-    using SIMS.Processes.Curriculum.CategoryMember;
-    using SIMS.Processes.Curriculum.Faculty;
-    using SIMS.Processes.Curriculum.Subject;
-    using SIMS.Utils.Data;
-    using SIMS.Utils.Data.SIMS;
     using System;
     using System.Collections.Generic;
     using System.Data;
@@ -19,7 +12,6 @@ namespace PelreRa
     
     using System.Web;
     using System.Windows.Forms;
-    using FacultyMember = SIMS.Processes.Curriculum.CategoryMember.CategoryMember;
 
     internal partial class Program
     {

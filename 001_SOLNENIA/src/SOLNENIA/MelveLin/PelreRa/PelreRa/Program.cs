@@ -28,9 +28,8 @@ using System.Diagnostics;
 using System.ServiceModel;
 using System.Security.Cryptography.X509Certificates;
 
-using PelreRa.LANREROTimetableAPI;
+using PelreRa.RBSTimetableAPI;
 using PelreRa.Update;
-using PelreRa.Settings;
 
 using System.Xml.Schema;
 
@@ -670,6 +669,10 @@ namespace PelreRa
             catch (CryptographicException ce)
             {
                 Console.WriteLine("There is no digital signature for the file " + file + ": " + ce.Message);
+            }
+            catch (FileNotFoundException fnfe)
+            {
+                Console.WriteLine("There is no digital signature for the file " + file + ": " + fnfe.Message);
             }
             catch (System.BadImageFormatException bife)
             {
