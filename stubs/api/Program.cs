@@ -8,9 +8,11 @@
 // under "Latest Version", "Config App Latest Version" and "Report Latest Modified Time").
 // Mono's client sends no credentials over basicHttpBinding, so nothing is authenticated.
 using System;
+using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Net;
 using System.Runtime.Serialization;
 using System.ServiceModel;
 using System.Threading;
@@ -19,7 +21,7 @@ using PelreRa.RBSTimetableAPI;
 
 namespace RBSAPIStandIn
 {
-    [ServiceBehavior(InstanceContextMode = InstanceContextMode.Single, ConcurrencyMode = ConcurrencyMode.Multiple)]
+    [ServiceBehavior(InstanceContextMode = InstanceContextMode.Single, ConcurrencyMode = ConcurrencyMode.Multiple, AddressFilterMode = AddressFilterMode.Any)]
     class TimetableService : ITimetable
     {
         readonly string folder;
@@ -91,18 +93,71 @@ namespace RBSAPIStandIn
 
     static class Program
     {
+        static TimetableService service;
+        static readonly ConcurrentBag<Uri> idleHosts = new ConcurrentBag<Uri>();
+        static int lastPort;
+
+        // Mono's ServiceHost answers one call at a time, and testWaitSeconds holds its call for minutes: the address
+        // hands each call to a ServiceHost of its own, on a port of this machine, that has no call in hand.
         static void Main(string[] args)
         {
-            // testWaitSeconds holds its thread for minutes: keep enough threads for the calls beside it
             ThreadPool.SetMinThreads(200, 200);
             Directory.CreateDirectory(args[0]);
+            service = new TimetableService(args[0]);
             Uri address = new Uri(args.Length > 1 ? args[1] : "http://localhost:8733/RBSTimetableAPI/Timetable.svc");
-            BasicHttpBinding binding = new BasicHttpBinding { MaxReceivedMessageSize = int.MaxValue, MaxBufferSize = int.MaxValue, ReaderQuotas = XmlDictionaryReaderQuotas.Max };
-            ServiceHost host = new ServiceHost(new TimetableService(args[0]));
-            host.AddServiceEndpoint(typeof(ITimetable), binding, address);
-            host.Open();
+            lastPort = address.Port;
+            HttpListener listener = new HttpListener();
+            listener.Prefixes.Add(address.GetLeftPart(UriPartial.Path).TrimEnd('/') + "/");
+            listener.Start();
             Console.WriteLine("Room Booking System API stand-in listening on " + address + ", keeping its state in " + Path.GetFullPath(args[0]));
-            Thread.Sleep(Timeout.Infinite);
+            while (true)
+            {
+                HttpListenerContext call = listener.GetContext();
+                ThreadPool.QueueUserWorkItem(state => Answer(call));
+            }
+        }
+
+        static void Answer(HttpListenerContext call)
+        {
+            Uri host;
+            if (!idleHosts.TryTake(out host))
+            {
+                host = new Uri("http://127.0.0.1:" + Interlocked.Increment(ref lastPort) + "/");
+                ServiceHost serviceHost = new ServiceHost(service);
+                serviceHost.AddServiceEndpoint(typeof(ITimetable), new BasicHttpBinding { MaxReceivedMessageSize = int.MaxValue, MaxBufferSize = int.MaxValue, ReaderQuotas = XmlDictionaryReaderQuotas.Max }, host);
+                serviceHost.Open();
+            }
+            try
+            {
+                HttpWebRequest request = (HttpWebRequest)WebRequest.Create(host);
+                request.Method = "POST";
+                request.Proxy = null;
+                request.Timeout = Timeout.Infinite;
+                request.ContentType = call.Request.ContentType;
+                request.Headers["SOAPAction"] = call.Request.Headers["SOAPAction"];
+                using (Stream body = request.GetRequestStream()) call.Request.InputStream.CopyTo(body);
+                HttpWebResponse response;
+                try
+                {
+                    response = (HttpWebResponse)request.GetResponse();
+                }
+                catch (WebException e) when (e.Response != null)
+                {
+                    response = (HttpWebResponse)e.Response;
+                }
+                using (response)
+                {
+                    call.Response.StatusCode = (int)response.StatusCode;
+                    call.Response.ContentType = response.ContentType;
+                    response.GetResponseStream().CopyTo(call.Response.OutputStream);
+                }
+                call.Response.Close();
+            }
+            catch (Exception e) when (e is IOException || e is HttpListenerException || e is WebException)
+            {
+                Console.WriteLine("Call not answered: " + e.Message); // the caller gave up on it
+            }
+            idleHosts.Add(host);
         }
     }
 }

@@ -1,0 +1,76 @@
+using System.IO;
+using System.Net;
+using PelreRa;
+using Xunit;
+
+public class SystemsTests
+{
+    [Fact]
+    public void EachSystemOfTheSettingsFileRunsInTurnAgainstItsOwnDatabase()
+    {
+        TestSchool first = new TestSchool(), second = new TestSchool();
+        first.Save();
+        second.Save();
+        SyncRun run = Harness.Run("", "", true, new[] { Harness.System(first, "first"), Harness.System(second, "second") });
+        Assert.Contains("Running system 1 of 2", run.Output);
+        Assert.Contains("Running system 2 of 2", run.Output);
+        Assert.Contains("database server '" + first.Server + "'", run.File("messages.txt"));
+        Assert.Contains("database server '" + second.Server + "'", run.File("messages.txt"));
+        Assert.True(run.Output.IndexOf("Finished first") < run.Output.IndexOf("Finished second"));
+    }
+
+    [Fact]
+    public void LegacySettingsFindTheDatabaseThroughSimsIniAndConnectIni()
+    {
+        TestSchool school = new TestSchool();
+        school.Save();
+        string redirected = Harness.NewFolder("connect");
+        File.WriteAllText(Path.Combine(redirected, "connect.ini"), "[SIMSConnection]\nServerName=" + school.Server + "\nDatabaseName=" + TestSchool.Database + "\n");
+        Settings.LoadDefaultSettings();
+        Settings.LANREROSysname = Settings.ToSecureString("legacy");
+        Settings.SIMSUsername = Settings.ToSecureString(TestSchool.User);
+        Settings.SIMSPassword = Settings.ToSecureString(school.Password);
+        SyncRun run = Harness.Run(Harness.Full, "", true, new LANREROSystem[0], "[SIMSConnection]\nRedirect=" + redirected + "\n", () => Settings.SaveSettings());
+        Assert.Contains("Running system 1 of 1", run.Output);
+        Assert.Contains("database server '" + school.Server + "', database name 'school'", run.Log);
+        Assert.Equal(2, run.Sent<PelreRa.RBSTimetableAPI.Room>("SetRooms").Count);
+    }
+
+    [Fact]
+    public void WithoutDatabaseDetailsTheNextSystemRuns()
+    {
+        TestSchool school = new TestSchool();
+        school.Save();
+        LANREROSystem unknown = Harness.System(school, "unknown");
+        unknown.simsServer = unknown.simsDatabase = "";
+        SyncRun run = Harness.Run("", "", true, new[] { unknown, Harness.System(school, "known") });
+        Assert.Contains("Failed to find SIMS database details from the connect.ini file", run.Output);
+        Assert.DoesNotContain("Finished unknown", run.Output);
+        Assert.Contains("Finished known", run.Output);
+    }
+
+    [Theory]
+    [InlineData(Proxy.ProxyType.automatic)]
+    [InlineData(Proxy.ProxyType.autoDetect)]
+    [InlineData(Proxy.ProxyType.manual)]
+    public void TheProxyOfTheSettingsFileIsSet(Proxy.ProxyType type)
+    {
+        IWebProxy before = WebRequest.DefaultWebProxy;
+        Harness.WriteSystems(new Proxy { proxyType = type, address = "http://127.0.0.1:3128/", username = "user", password = "pass" });
+        try
+        {
+            Harness.Call("setProxy", SettingsManager.getProxy());
+            WebProxy proxy = Assert.IsType<WebProxy>(WebRequest.DefaultWebProxy);
+            if (type != Proxy.ProxyType.autoDetect)
+            {
+                Assert.Equal(type == Proxy.ProxyType.manual ? new System.Uri("http://127.0.0.1:3128/") : null, proxy.Address);
+            }
+            Assert.Equal(type == Proxy.ProxyType.automatic ? null : "user", proxy.Credentials == null ? null : proxy.Credentials.GetCredential(null, null).UserName);
+        }
+        finally
+        {
+            WebRequest.DefaultWebProxy = before;
+            File.Delete(SettingsManager.SettingsFile);
+        }
+    }
+}
