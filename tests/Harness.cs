@@ -6,6 +6,7 @@ using System.Linq;
 using System.Reflection;
 using System.Runtime.Serialization;
 using System.Threading;
+using System.Threading.Tasks;
 using System.Windows.Forms;
 using System.Xml;
 using PelreRa;
@@ -62,10 +63,8 @@ static class Harness
     {
         foreach (string file in Directory.GetFiles(Api.Folder)) File.Delete(file);
         File.WriteAllText(Path.Combine(Api.Folder, "settings.txt"), settings);
-        foreach (string file in new[] { "systems.xml", "settings.xml", "SIMS Client Log.txt", freshModels ? "timetableExternalID.txt" : "" })
-        {
-            if (file != "") File.Delete(Path.Combine(AppData, file));
-        }
+        foreach (string file in new[] { "systems.xml", "settings.xml", "SIMS Client Log.txt" }) File.Delete(Path.Combine(AppData, file));
+        if (freshModels) File.Delete(Path.Combine(AppData, "timetableExternalID.txt"));
         if (systems.Length > 0) WriteSystems(new Proxy(), systems);
         if (prepare != null) prepare();
 
@@ -80,8 +79,11 @@ static class Harness
 
         using (Process sync = Mono("Tests.exe", "sync " + args, Path.Combine(run.Folder, "win")))
         {
-            run.Output = sync.StandardOutput.ReadToEnd();
-            Assert.True(sync.WaitForExit(timeoutSeconds * 1000), "the sync did not end:\n" + run.Output);
+            Task<string> output = sync.StandardOutput.ReadToEndAsync();
+            bool ended = sync.WaitForExit(timeoutSeconds * 1000);
+            if (!ended) sync.Kill();
+            run.Output = output.Result;
+            Assert.True(ended, "the sync did not end:\n" + run.Output);
             run.ExitCode = sync.ExitCode;
         }
         File.WriteAllText(Path.Combine(run.Folder, "output.txt"), run.Output);

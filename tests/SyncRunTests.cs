@@ -107,7 +107,7 @@ public class SyncRunTests
     {
         TestSchool school = new TestSchool();
         school.Save();
-        SyncRun run = Harness.Run("", "", true, new[] { Harness.System(school, "testTimeout") }, timeoutSeconds: 600);
+        SyncRun run = Harness.Run("", "", true, new[] { Harness.System(school, "testTimeout") }, timeoutSeconds: 300);
         Assert.StartsWith("Trying call for 110 seconds: ", run.Output.Split('\n').First(l => l.StartsWith("Trying call")));
         Assert.Contains("Trying call for 390 seconds (attempt 2): Error making call for 390 seconds:", run.Output);
         Assert.Contains("Error making call for 390 seconds:", run.Log);

@@ -122,7 +122,6 @@ namespace PelreRa
 
         }
 
-
         static bool doTimetables(out List<Timetable> timetableModels, Dictionary<string, int> dayMap, Dictionary<int, string> periodIDtoDayMap)
         {
             timetableModels = new List<Timetable>();
