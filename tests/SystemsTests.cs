@@ -11,9 +11,13 @@ public class SystemsTests
         TestSchool first = new TestSchool(), second = new TestSchool();
         first.Save();
         second.Save();
-        SyncRun run = Harness.Run("", "", true, new[] { Harness.System(first, "first"), Harness.System(second, "second") });
+        // the remote settings of the first system do not carry over to the second
+        SyncRun run = Harness.Run("Run SIMS Client=true", "", true, new[] { Harness.System(first, "first"), Harness.System(second, "second") },
+            prepare: () => File.WriteAllText(Path.Combine(Api.Folder, "settings-2.txt"), ""));
         Assert.Contains("Running system 1 of 2", run.Output);
         Assert.Contains("Running system 2 of 2", run.Output);
+        Assert.True(run.Sent("SetRooms"));
+        Assert.True(run.Output.IndexOf("SIMS Client is remotely disabled from running") > run.Output.IndexOf("Finished first"));
         Assert.Contains("database server '" + first.Server + "'", run.File("messages.txt"));
         Assert.Contains("database server '" + second.Server + "'", run.File("messages.txt"));
         Assert.True(run.Output.IndexOf("Finished first") < run.Output.IndexOf("Finished second"));
@@ -37,15 +41,18 @@ public class SystemsTests
     }
 
     [Fact]
-    public void WithoutDatabaseDetailsTheNextSystemRuns()
+    public void WithoutDatabaseDetailsOrASimsLoginTheNextSystemRuns()
     {
         TestSchool school = new TestSchool();
         school.Save();
-        LANREROSystem unknown = Harness.System(school, "unknown");
+        LANREROSystem unknown = Harness.System(school, "unknown"), windowsAccount = Harness.System(school, "windowsAccount");
         unknown.simsServer = unknown.simsDatabase = "";
-        SyncRun run = Harness.Run("", "", true, new[] { unknown, Harness.System(school, "known") });
+        windowsAccount.simsUsername = "SCHOOL\\admin";
+        SyncRun run = Harness.Run("", "", true, new[] { unknown, windowsAccount, Harness.System(school, "known") });
         Assert.Contains("Failed to find SIMS database details from the connect.ini file", run.Output);
         Assert.DoesNotContain("Finished unknown", run.Output);
+        Assert.Contains("Failed to login via business objects with the credenitals for: SCHOOL\\admin", run.Output);
+        Assert.DoesNotContain("Finished windowsAccount", run.Output);
         Assert.Contains("Finished known", run.Output);
     }
 

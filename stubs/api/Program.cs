@@ -5,7 +5,8 @@
 // SetClasses-<timetable>.xml, SetTimetableType in SetTimetableType.txt); sendMessage lines go to
 // messages.txt, the client version to clientVersion.txt, and each finished() adds a line to finished.txt.
 // GetSettings and the version calls answer from FOLDER/settings.txt ("name=value" lines; the versions
-// under "Latest Version", "Config App Latest Version" and "Report Latest Modified Time").
+// under "Latest Version", "Config App Latest Version" and "Report Latest Modified Time"), or, for the
+// Nth system of a run (N - 1 finished() calls so far), from FOLDER/settings-N.txt where it exists.
 // Mono's client sends no credentials over basicHttpBinding, so nothing is authenticated.
 using System;
 using System.Collections.Concurrent;
@@ -56,7 +57,9 @@ namespace RBSAPIStandIn
 
         public Dictionary<string, string> GetSettings()
         {
-            string file = Path.Combine(folder, "settings.txt");
+            string finished = Path.Combine(folder, "finished.txt");
+            string file = Path.Combine(folder, "settings-" + ((File.Exists(finished) ? File.ReadAllLines(finished).Length : 0) + 1) + ".txt");
+            if (!File.Exists(file)) file = Path.Combine(folder, "settings.txt");
             return (File.Exists(file) ? File.ReadAllLines(file) : new string[0])
                 .Where(l => l.Contains("="))
                 .ToDictionary(l => l.Substring(0, l.IndexOf('=')).Trim(), l => l.Substring(l.IndexOf('=') + 1).Trim());

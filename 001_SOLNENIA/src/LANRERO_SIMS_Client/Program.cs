@@ -243,11 +243,12 @@ namespace PelreRa
                 }
                 logEntry("SIMS username '{0}', database server '{1}', database name '{2}'", mSimsUserName, mSimsDbServer, mSimsDatabase);
 
-                if (mSimsDbServer == "" && mSimsDatabase == "")
+                if (mSimsDbServer == "" || mSimsDatabase == "")
                 {
                     logEntry("Failed to find database details in all folders. Search info:\n" + attemptedTo);
                     Console.WriteLine("Failed to find SIMS database details from the connect.ini file. Please check SIMS operates correctly on this machine and try again. Closing in 10 seconds...");
                     Thread.Sleep(10000);
+                    client.Abort();
                     continue;
                 }
 
@@ -255,7 +256,8 @@ namespace PelreRa
                 if (!loadMySIMSReport(Path.Combine(Application.StartupPath, mReportFile), mSimsDbServer, mSimsDatabase))
                 {
                     logEntry("Error loading the SIMS reports");
-                    return;
+                    client.Abort();
+                    continue;
                 }
                 Console.WriteLine("Loaded SIMS Reports");
                 Console.WriteLine();
@@ -265,7 +267,8 @@ namespace PelreRa
                 {
                     logEntry("Failed to login with the credenitals for: " + mSimsUserName);
                     Console.WriteLine("Failed to login via business objects with the credenitals for: " + mSimsUserName);
-                    return;
+                    client.Abort();
+                    continue;
                 }
                 Console.WriteLine("Logged in via business objects as: " + mSimsUserName);
 
@@ -304,6 +307,12 @@ namespace PelreRa
                         }
                     }
                 }
+
+                // Each system starts from the default settings
+                runSIMSClient = runCover = forcedNonHalfPeriodMode = multipleTimetables = SIMShalfPeriodMode = false;
+                debugPeriods = debugClasses = debugSuspensionRules = debugCover = forceTimetableSync = false;
+                coverDaysAhead = 30;
+                classCodeFormat = "className";
 
                 Dictionary<string, string> settings = client.GetSettings();
                 foreach (KeyValuePair<string, string> keyValuePair in settings)
