@@ -202,7 +202,7 @@ namespace PelreRa
                 {
                     friday = true;
                 }
-                else
+                else if (!key.ToLower().Contains("sa"))
                 {
                     friday = false;
                 }
@@ -239,7 +239,7 @@ namespace PelreRa
                     }
                     catch (Exception)
                     {
-                        logEntry("periodName: {0}, periodID: {1}, dayName using dayAndWeekName: {3}, dayName from periodID: unknown", x.Periods.Element("Description").Value, x.Periods.Element("EventId").Value, dayName);
+                        logEntry("periodName: {0}, periodID: {1}, dayName using dayAndWeekName: {2}, dayName from periodID: unknown", x.Periods.Element("Description").Value, x.Periods.Element("EventId").Value, dayName);
                     }
                 }
             }

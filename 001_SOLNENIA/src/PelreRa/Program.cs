@@ -181,6 +181,8 @@ namespace PelreRa
                         Console.WriteLine("Error sending timetable models: " + e.Message);
                         logEntry("Error sending timetable models: " + e.Message);
                     }
+                    // Forget the models saved by timetableDatesChanged, so that the next sync sends them
+                    File.Delete(Path.Combine(Application.CommonAppDataPath.Replace(Application.ProductVersion, ""), "timetableExternalID.txt"));
                     Console.WriteLine("Closing in 10 seconds...");
                     Thread.Sleep(10000);
                     System.Environment.Exit(1);

@@ -123,7 +123,7 @@ namespace PelreRa
                         foreach (CovCurrElementRelation col in suspensionRulesProcess.DestinationGroups.Value)
                         {
                             // if between the suspension dates
-                            if (suspensionDate > col.StartDate && suspensionDate < col.EndDate)
+                            if (suspensionDate >= col.StartDate && suspensionDate <= col.EndDate)
                             {
                                 AddEntry(groups, col.SchemeID, col.GroupID);
 
@@ -140,7 +140,7 @@ namespace PelreRa
                         foreach (CovCurrElementRelation col in suspensionRulesProcess.SourceGroups.Value)
                         {
                             // if between the suspension dates
-                            if (suspensionDate > col.StartDate && suspensionDate < col.EndDate)
+                            if (suspensionDate >= col.StartDate && suspensionDate <= col.EndDate)
                             {
                                 AddEntry(groups, col.GroupID, col.SchemeID);
 
@@ -283,9 +283,9 @@ namespace PelreRa
                                             logEntry("Adding suspension rule:" +
                                             "\nsegmentID: " + segmentID +
                                             "\nstartdate: " + susRule.FromDate +
-                                            "\nstartTimeslotExternalID: " + startTimeslotExternalIDs.First() +
+                                            "\nstartTimeslotExternalID: " + (startTimeslotExternalIDs == null ? "null" : startTimeslotExternalIDs.First()) +
                                             "\nenddate: " + susRule.ToDate +
-                                            "\nendTimeslotExternalID: " + endTimeslotExternalIDs.Last() +
+                                            "\nendTimeslotExternalID: " + (endTimeslotExternalIDs == null ? "null" : endTimeslotExternalIDs.Last()) +
                                             "\nexternalID: " + susRule.RuleID +
                                             "\ndescription: " + susRule.ElementDescription +
                                             "\nclassExternalIDs: " + String.Join(", ", children) + "\n");

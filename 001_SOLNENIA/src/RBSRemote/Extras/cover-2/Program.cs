@@ -46,6 +46,11 @@ namespace PelreRa
                     catch (Exception ex)
                     {
                         logEntry("Error calling DTC.LoadTimetableChanges: " + ex.Message);
+                        Console.WriteLine("Cover/closure data will not be synced and this sync will be marked as failed.");
+                        logEntry("Cover/closure data will not be synced and this sync will be marked as failed.");
+                        Console.WriteLine("Closing in 10 seconds...");
+                        Thread.Sleep(10000);
+                        Environment.Exit(1);
                     }
 
                     if (set != null)
@@ -346,11 +351,11 @@ namespace PelreRa
                                     singleSegment = true;
                                 }
 
-                                DateTime closureStart = row.row.Field<DateTime>("start_date");
-                                DateTime closureEnd = row.row.Field<DateTime>("end_date");
-
                                 foreach (int segmentID in segmentIDs)
                                 {
+                                    DateTime closureStart = row.row.Field<DateTime>("start_date");
+                                    DateTime closureEnd = row.row.Field<DateTime>("end_date");
+
                                     var linq = changeReqData.AsEnumerable();
                                     if (!singleSegment)
                                     {
@@ -438,14 +443,14 @@ namespace PelreRa
                                                         logEntry("Added Closure for Same Start/End Date:\ndate: " + closureStart.Date +
                                                         ", start date: " + closureStart.Date + ", end date: " + closureEnd.Date +
                                                         ", roomExternalID: " + row.row.Field<int>("resource_id") + ", description: " + row.row.Field<string>("Description") +
-                                                        ", externalID: " + row.row.Field<int>("absence_closure_id") + "\nfromPeriodDescription: " + fromPeriod.Field<string>("description") +
-                                                        ", fromPeriod: " + fromPeriods.First() + "\ntoPeriodDescription: " + toPeriod.Field<string>("description") + ", toPeriod: " + toPeriods.Last());
+                                                        ", externalID: " + row.row.Field<int>("absence_closure_id") + "\nfromPeriodDescription: " + (fromPeriod == null ? "null" : fromPeriod.Field<string>("description")) +
+                                                        ", fromPeriod: " + fromPeriods.First() + "\ntoPeriodDescription: " + (toPeriod == null ? "null" : toPeriod.Field<string>("description")) + ", toPeriod: " + toPeriods.Last());
                                                     }
                                                 }
                                             }
                                             else if (closureEnd.Date > closureStart.Date)
                                             {
-                                                if (existingClosures.Add(closureStart.Date.ToShortDateString() + "|" + row.row.Field<int>("absence_closure_id")))
+                                                if (existingClosures.Add(closureStart.Date.ToShortDateString() + "|" + row.row.Field<int>("absence_closure_id") + "|" + segmentID))
                                                 {
                                                     closures.Add(new PelreRa.RBSTimetableAPI.RoomClosure()
                                                     {
@@ -462,8 +467,8 @@ namespace PelreRa
                                                         logEntry("Added Closure for Start Date:\ndate: " + closureStart.Date +
                                                         ", start date: " + closureStart.Date + ", end date: " + closureEnd.Date +
                                                         ", roomExternalID: " + row.row.Field<int>("resource_id") + ", description: " + row.row.Field<string>("Description") +
-                                                        ", externalID: " + row.row.Field<int>("absence_closure_id") + "\nfromPeriodDescription: " + fromPeriod.Field<string>("description") +
-                                                        ", fromPeriod: " + fromPeriods.First() + "\ntoPeriodDescription: " + toPeriod.Field<string>("description") + ", toPeriod: " + toPeriods.Last());
+                                                        ", externalID: " + row.row.Field<int>("absence_closure_id") + "\nfromPeriodDescription: " + (fromPeriod == null ? "null" : fromPeriod.Field<string>("description")) +
+                                                        ", fromPeriod: " + fromPeriods.First() + "\ntoPeriodDescription: " + (toPeriod == null ? "null" : toPeriod.Field<string>("description")) + ", toPeriod: " + toPeriods.Last());
                                                     }
                                                 }
 
@@ -483,8 +488,8 @@ namespace PelreRa
                                                         logEntry("Added Closure for End Date:\ndate: " + closureEnd.Date +
                                                         ", start date: " + closureStart.Date + ", end date: " + closureEnd.Date +
                                                         ", roomExternalID: " + row.row.Field<int>("resource_id") + ", description: " + row.row.Field<string>("Description") +
-                                                        ", externalID: " + row.row.Field<int>("absence_closure_id") + "\nfromPeriodDescription: " + fromPeriod.Field<string>("description") +
-                                                        ", fromPeriod: " + fromPeriods.First() + "\ntoPeriodDescription: " + toPeriod.Field<string>("description") + ", toPeriod: " + toPeriods.Last());
+                                                        ", externalID: " + row.row.Field<int>("absence_closure_id") + "\nfromPeriodDescription: " + (fromPeriod == null ? "null" : fromPeriod.Field<string>("description")) +
+                                                        ", fromPeriod: " + fromPeriods.First() + "\ntoPeriodDescription: " + (toPeriod == null ? "null" : toPeriod.Field<string>("description")) + ", toPeriod: " + toPeriods.Last());
                                                     }
                                                 }
 
@@ -507,8 +512,8 @@ namespace PelreRa
                                                             logEntry("Added Closure for In Between Date:\ndate: " + closureDate.Date +
                                                             ", start date: " + closureStart.Date + ", end date: " + closureEnd.Date +
                                                             ", roomExternalID: " + row.row.Field<int>("resource_id") + ", description: " + row.row.Field<string>("Description") +
-                                                            ", externalID: " + row.row.Field<int>("absence_closure_id") + "\nfromPeriodDescription: " + fromPeriod.Field<string>("description") +
-                                                            ", fromPeriod: " + fromPeriods.First() + "\ntoPeriodDescription: " + toPeriod.Field<string>("description") + ", toPeriod: " + toPeriods.Last());
+                                                            ", externalID: " + row.row.Field<int>("absence_closure_id") + "\nfromPeriodDescription: " + (fromPeriod == null ? "null" : fromPeriod.Field<string>("description")) +
+                                                            ", fromPeriod: " + fromPeriods.First() + "\ntoPeriodDescription: " + (toPeriod == null ? "null" : toPeriod.Field<string>("description")) + ", toPeriod: " + toPeriods.Last());
                                                         }
                                                     }
                                                 }
