@@ -192,7 +192,7 @@ namespace PelreRa
                     Console.WriteLine("Successfully downloaded new SIMS Client");
                     try
                     {
-                        System.IO.File.Move(Application.ExecutablePath, "SIMSClient" + Application.ProductVersion + ".exe");
+                        System.IO.File.Move(Application.ExecutablePath, System.IO.Path.Combine(Application.StartupPath, "SIMSClient" + Application.ProductVersion + ".exe"));
                     }
                     catch (Exception e)
                     {
@@ -200,7 +200,7 @@ namespace PelreRa
                         Thread.Sleep(3000);
                         try
                         {
-                            System.IO.File.Move(Application.ExecutablePath, "SIMSClient" + Application.ProductVersion + ".exe");
+                            System.IO.File.Move(Application.ExecutablePath, System.IO.Path.Combine(Application.StartupPath, "SIMSClient" + Application.ProductVersion + ".exe"));
                         }
                         catch (Exception e1)
                         {
@@ -228,7 +228,7 @@ namespace PelreRa
                     }
                     try
                     {
-                        System.IO.File.Move(Application.ExecutablePath + ".config", "SIMSClient" + Application.ProductVersion + ".exe.config");
+                        System.IO.File.Move(Application.ExecutablePath + ".config", System.IO.Path.Combine(Application.StartupPath, "SIMSClient" + Application.ProductVersion + ".exe.config"));
                     }
                     catch (Exception e)
                     {
@@ -236,7 +236,7 @@ namespace PelreRa
                         Thread.Sleep(3000);
                         try
                         {
-                            System.IO.File.Move(Application.ExecutablePath + ".config", "SIMSClient" + Application.ProductVersion + ".exe.config");
+                            System.IO.File.Move(Application.ExecutablePath + ".config", System.IO.Path.Combine(Application.StartupPath, "SIMSClient" + Application.ProductVersion + ".exe.config"));
                         }
                         catch (Exception e1)
                         {
@@ -281,7 +281,7 @@ namespace PelreRa
                         logEntry("Attemping to copy new settings.dll");
                         try
                         {
-                            System.IO.File.Move(System.IO.Path.Combine(Application.StartupPath, "Settings.dll"), "Settings" + currentSettingsVersion + ".dll");
+                            System.IO.File.Move(System.IO.Path.Combine(Application.StartupPath, "Settings.dll"), System.IO.Path.Combine(Application.StartupPath, "Settings" + currentSettingsVersion + ".dll"));
                         }
                         catch (Exception e)
                         {

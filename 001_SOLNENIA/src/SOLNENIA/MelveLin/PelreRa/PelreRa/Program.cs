@@ -402,6 +402,7 @@ namespace PelreRa
             String response = importProcess.StandardOutput.ReadToEnd();
 
             importProcess.WaitForExit();
+            importProcess.Close();
 
             if (response != null)
             {
@@ -532,6 +533,7 @@ namespace PelreRa
             String response = thisReport.StandardOutput.ReadToEnd();
             
             thisReport.WaitForExit();
+            thisReport.Close();
             if (response != null)
             {
                 if (response.StartsWith("<CommandReporterError>"))
@@ -565,7 +567,7 @@ namespace PelreRa
                 simsExeFolder = ReadINI("Setup", "SIMSDotNetDirectory", windowsPath + "\\SIMS.INI");
             }
 
-            simsExeFolder.Trim();
+            simsExeFolder = simsExeFolder.Trim();
 
             if (simsExeFolder == "")
             {
@@ -624,8 +626,8 @@ namespace PelreRa
 
             searchfolder = tempsearchfolder;
 
-            server.Trim();
-            database.Trim();
+            server = server.Trim();
+            database = database.Trim();
         }
 
         public static bool HasMethod(object objectToCheck, string methodName)
