@@ -14,6 +14,7 @@ public class UpdateTests
         Assert.Contains("The new version downloaded was not authentic and has been deleted.", run.Output);
         Assert.Contains("The new config app version downloaded was not authentic and has been deleted.", run.Output);
         Assert.Contains("Error downloading new report definition", run.Output);
+        Assert.DoesNotContain("Downloaded new report definition", run.Output);
         Assert.False(File.Exists(Path.Combine(Harness.Bin, "SIMSClient99.0.exe")));
         Assert.Contains("Finished testschool", run.Output);
     }

@@ -448,6 +448,8 @@ namespace PelreRa
                     {
                         Client.DownloadFile("https://updates.vendor.example/SIMSClient/Room Booking System.RptDef",
                             System.IO.Path.Combine(Application.StartupPath, "Room Booking System.RptDef"));
+                        Console.WriteLine("Downloaded new report definition");
+                        logEntry("Downloaded new report definition");
                     }
                     catch (Exception e)
                     {
@@ -458,8 +460,6 @@ namespace PelreRa
                         Console.WriteLine("Error downloading new report definition");
                     }
                 }
-                Console.WriteLine("Downloaded new report definition");
-                logEntry("Downloaded new report definition");
             }
         }
     }
