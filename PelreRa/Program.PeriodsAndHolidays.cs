@@ -12,7 +12,7 @@ namespace PelreRa
     {
         private static void doPeriods(out Dictionary<int, string> periodIDtoDayMap, out Dictionary<string, int> dayNameOrderMap)
         {
-            List<int> SIMSDayEventIDs = new List<int>();
+            List<int> SIMSPeriodEventIDs = new List<int>();
             periodIDtoDayMap = new Dictionary<int, string>();
             dayNameOrderMap = new Dictionary<string, int>();
             Boolean noWeekends = true;
@@ -21,8 +21,7 @@ namespace PelreRa
             {
                 GlobalSetting gs = new GlobalSetting(); //Get Half Periods mode from SIMS Cover Settings.
                 gs.LoadSettings();
-                Boolean hsValue = gs.GlobalSettings.HalfPeriodModeAttribute.Value;
-                if (hsValue.ToString().ToLower() == "true")
+                if (gs.GlobalSettings.HalfPeriodModeAttribute.Value)
                 { SIMShalfPeriodMode = true; };
                 Console.WriteLine("Half Period Mode (Cover Settings) - " + (SIMShalfPeriodMode ? forcedNonHalfPeriodMode ? "Yes (but disabled)" : "Yes" : "No"));
                 logEntry("Half Period Mode (Cover Settings) - " + (SIMShalfPeriodMode ? forcedNonHalfPeriodMode ? "Yes (but disabled)" : "Yes" : "No"));
@@ -117,7 +116,7 @@ namespace PelreRa
 
             foreach (var x in periods)
             {
-                SIMSDayEventIDs.Add(int.Parse(x.Periods.Element("EventId").Value));
+                SIMSPeriodEventIDs.Add(int.Parse(x.Periods.Element("EventId").Value));
             }
 
 
@@ -180,7 +179,7 @@ namespace PelreRa
                 }
                 catch (Exception){}
             }
-            int z = 1;
+            int dayOrder = 1;
             int prevOrder = 0;
             Boolean friday = false;
             Boolean saturday = false;
@@ -193,8 +192,8 @@ namespace PelreRa
                     {
                         if (dayNameOrderMap[key] == prevOrder + 1 || dayNameOrderMap[key] == 1)
                         {
-                            if (friday) z = z + 2;
-                            else if (saturday) z = z + 1;
+                            if (friday) dayOrder = dayOrder + 2;
+                            else if (saturday) dayOrder = dayOrder + 1;
                         }
                     }
                 }
@@ -216,11 +215,10 @@ namespace PelreRa
                     saturday = false;
                 }
                 prevOrder = dayNameOrderMap[key];
-                dayNameOrderMap[key] = z++;
+                dayNameOrderMap[key] = dayOrder++;
                 if (debugPeriods) logEntry("dayNameOrder: {0}, {1}", key, dayNameOrderMap[key]);
             }
-            dayNameOrderMap = dayNameOrderMap;
-            periodIDtoDayMap = getEventIDDayMap(SIMSDayEventIDs, out noWeekends); //noWeekends is used to determine timetable type later on. Don't use in anything else.
+            periodIDtoDayMap = getEventIDDayMap(SIMSPeriodEventIDs, out noWeekends); //noWeekends is used to determine timetable type later on. Don't use in anything else.
 
             if (debugPeriods)
             {
@@ -245,7 +243,7 @@ namespace PelreRa
             }
 
             HashSet<string> dayNames = new HashSet<string>();
-            HashSet<string> periods2 = new HashSet<string>();
+            HashSet<string> uniquePeriodNames = new HashSet<string>();
             {
                 //SIMS sometimes returns a period (or the same period with a different stinrg) for the same period on different types of days
                 //This section filters out those extra strings
@@ -254,26 +252,26 @@ namespace PelreRa
                     string period;
                     int periodID;
 
-                    string blank;
+                    string eventID;
 
                     period = x.Periods.Element("Description").Value;
                     periodID = 0;
-                    blank = x.Periods.Element("EventId").Value;
+                    eventID = x.Periods.Element("EventId").Value;
 
-                    bool parsed = int.TryParse(blank, out periodID);
+                    bool parsed = int.TryParse(eventID, out periodID);
 
                     string dayName = "";
                     try
                     {
-                        dayName = periodIDtoDayMap[int.Parse(blank)];
+                        dayName = periodIDtoDayMap[int.Parse(eventID)];
 
                     }
                     catch (Exception)
                     {
-                        if (mLANREROSysname != "somethinghere") logEntry("Couldn't find day for period '{0}' (eventID: {1}). This is normal if there has recently been a new timetable cycle in SIMS. If not, check the timetable has been applied correctly in SIMS.", period, blank);
+                        if (mLANREROSysname != "somethinghere") logEntry("Couldn't find day for period '{0}' (eventID: {1}). This is normal if there has recently been a new timetable cycle in SIMS. If not, check the timetable has been applied correctly in SIMS.", period, eventID);
                     }
                     if (debugPeriods)
-                    { try { logEntry("uniquePeriodNames: periodName: {0}, periodID: {1}, eventID: {2}, periodExists: {3}, dayName: {4}, startTime: {5}, endTime: {6}", period, periodID, blank, parsed, dayName, TimeSpan.Parse(x.Periods.Element("DefaultStartTime").Value), TimeSpan.Parse(x.Periods.Element("DefaultEndTime").Value)); } catch (Exception) { } }
+                    { try { logEntry("uniquePeriodNames: periodName: {0}, periodID: {1}, eventID: {2}, periodExists: {3}, dayName: {4}, startTime: {5}, endTime: {6}", period, periodID, eventID, parsed, dayName, TimeSpan.Parse(x.Periods.Element("DefaultStartTime").Value), TimeSpan.Parse(x.Periods.Element("DefaultEndTime").Value)); } catch (Exception) { } }
                     if (!string.IsNullOrWhiteSpace(dayName))
                     {
                         dayNames.Add(dayName);
@@ -287,7 +285,7 @@ namespace PelreRa
                         }
                         foreach (var p in names)
                         {
-                            periods2.Add(p);
+                            uniquePeriodNames.Add(p);
                         }
                     }
                 }
@@ -335,7 +333,7 @@ namespace PelreRa
             List<PelreRa.RBSTimetableAPI.Timeslot> timeslots = new List<PelreRa.RBSTimetableAPI.Timeslot>();
             int periodNum = 0;
 
-            foreach (var p in periods2)
+            foreach (var p in uniquePeriodNames)
             {
                 string friendlyName = IsParsableInteger(p) ? "Period " + p : p;
                 if (SIMShalfPeriodMode && !forcedNonHalfPeriodMode) { friendlyName = IsParsableInteger(p.Remove(p.Length - 1, 1)) ? "Period " + p : p; } // In Half Period Mode, remove the last character - this gets rid of the A and B from Days, e.g. 1A or 1B
@@ -479,10 +477,9 @@ namespace PelreRa
         private static void doHolidays()
         {
             XElement report;
-            string ReportName = mHolidaysReportName;
             try
             {
-                report = XElement.Parse(runSIMSReport(ReportName));
+                report = XElement.Parse(runSIMSReport(mHolidaysReportName));
             }
             catch (System.Xml.XmlException)
             {

@@ -371,8 +371,8 @@ namespace PelreRa
 
                 if (runSIMSClient)
                 {
-                    Dictionary<int, string> periodLANREROToSIMSMap = new Dictionary<int, string>();
-                    Dictionary<string, int> SIMSToLANREROIdMap = new Dictionary<string, int>();
+                    Dictionary<int, string> periodIDtoDayMap = new Dictionary<int, string>();
+                    Dictionary<string, int> dayNameOrderMap = new Dictionary<string, int>();
                     List<PelreRa.RBSTimetableAPI.Term> LANREROTerms = new List<PelreRa.RBSTimetableAPI.Term>();
 
                     if (!coverOnly)
@@ -392,7 +392,7 @@ namespace PelreRa
                         logEntry("Running Periods");
                         try
                         {
-                            doPeriods(out periodLANREROToSIMSMap, out SIMSToLANREROIdMap);
+                            doPeriods(out periodIDtoDayMap, out dayNameOrderMap);
                         }
                         catch (Exception e)
                         {
@@ -403,7 +403,7 @@ namespace PelreRa
                         logEntry("Running Date Mapping");
                         try
                         {
-                            doDayDateMapping(SIMSToLANREROIdMap, out LANREROTerms);
+                            doDayDateMapping(dayNameOrderMap, out LANREROTerms);
                         }
                         catch (Exception e)
                         {
@@ -415,7 +415,7 @@ namespace PelreRa
                         bool shouldSyncTimetablesModels = true;
                         try
                         {
-                            shouldSyncTimetablesModels = doTimetables(out LANREROTimetableModels, SIMSToLANREROIdMap, periodLANREROToSIMSMap);
+                            shouldSyncTimetablesModels = doTimetables(out LANREROTimetableModels, dayNameOrderMap, periodIDtoDayMap);
                         }
                         catch (Exception e)
                         {
@@ -426,7 +426,7 @@ namespace PelreRa
                         logEntry("Running Timetables");
                         try
                         {
-                            doTimetabledClasses(LANREROTimetableModels, SIMSToLANREROIdMap, periodLANREROToSIMSMap, shouldSyncTimetablesModels);
+                            doTimetabledClasses(LANREROTimetableModels, dayNameOrderMap, periodIDtoDayMap, shouldSyncTimetablesModels);
                         }
                         catch (Exception e)
                         {
@@ -475,7 +475,7 @@ namespace PelreRa
                         logEntry("Running Cover");
                         try
                         {
-                            doCover(SIMSToLANREROIdMap, periodLANREROToSIMSMap, LANREROTerms);
+                            doCover(dayNameOrderMap, periodIDtoDayMap, LANREROTerms);
                         }
                         catch (Exception e)
                         {
