@@ -57,7 +57,7 @@ namespace PelreRa
                     {
                         if (set.Tables.Contains("Table1"))
                         {
-                            changeReqData = set.Tables[1];
+                            changeReqData = set.Tables["Table1"];
                         }
                         else
                         {
@@ -66,7 +66,7 @@ namespace PelreRa
                         }
                         if (set.Tables.Contains("Table14"))
                         {
-                            limits = set.Tables[14];
+                            limits = set.Tables["Table14"];
                         }
                         else
                         {
@@ -75,7 +75,7 @@ namespace PelreRa
                         }
                         if (set.Tables.Contains("Table12"))
                         {
-                            absences = set.Tables[12];
+                            absences = set.Tables["Table12"];
                         }
                         else
                         {
@@ -356,39 +356,39 @@ namespace PelreRa
                                     DateTime closureStart = row.row.Field<DateTime>("start_date");
                                     DateTime closureEnd = row.row.Field<DateTime>("end_date");
 
-                                    var linq = changeReqData.AsEnumerable();
+                                    var periodRows = changeReqData.AsEnumerable();
                                     if (!singleSegment)
                                     {
-                                        linq = from p in changeReqData.AsEnumerable()
-                                               where p.Field<int>("segment_id") == segmentID
-                                               select p;
+                                        periodRows = from p in changeReqData.AsEnumerable()
+                                                     where p.Field<int>("segment_id") == segmentID
+                                                     select p;
                                     }
-                                    DataRow fromPeriod = (from cr in linq.AsEnumerable()
+                                    DataRow fromPeriod = (from cr in periodRows.AsEnumerable()
                                                          orderby cr.Field<DateTime>("event_start")
                                                          where closureStart.TimeOfDay == cr.Field<DateTime>("event_start").TimeOfDay
                                                          select cr).FirstOrDefault();
 
                                     if (fromPeriod == null)
                                     {
-                                        fromPeriod = (from cr in linq.AsEnumerable()
+                                        fromPeriod = (from cr in periodRows.AsEnumerable()
                                                           orderby cr.Field<DateTime>("event_start")
                                                           where closureStart.TimeOfDay < cr.Field<DateTime>("event_end").TimeOfDay
                                                           select cr).FirstOrDefault();
                                     }
-                                    DataRow toPeriod = (from cr in linq.AsEnumerable()
+                                    DataRow toPeriod = (from cr in periodRows.AsEnumerable()
                                                        orderby cr.Field<DateTime>("event_end") descending
                                                        where closureEnd.TimeOfDay > cr.Field<DateTime>("event_start").TimeOfDay
                                                        select cr).FirstOrDefault();
 
                                     List<string> fromPeriods = null;
                                     List<string> toPeriods = null;
-                                    List<string> allPossiblePeriods = getSIMSPeriodID((from p in linq.AsEnumerable()
-                                                                                       orderby p.Field<DateTime>("event_start")
-                                                                                       select p.Field<string>("description")).First(), true);
+                                    List<string> firstPeriods = getSIMSPeriodID((from p in periodRows.AsEnumerable()
+                                                                                 orderby p.Field<DateTime>("event_start")
+                                                                                 select p.Field<string>("description")).First(), true);
 
-                                    List<string> allPossiblePeriods2 = getSIMSPeriodID((from p in linq.AsEnumerable()
-                                                                                        orderby p.Field<DateTime>("event_start") descending
-                                                                                        select p.Field<string>("description")).First(), true);
+                                    List<string> lastPeriods = getSIMSPeriodID((from p in periodRows.AsEnumerable()
+                                                                                orderby p.Field<DateTime>("event_start") descending
+                                                                                select p.Field<string>("description")).First(), true);
 
                                     if ((fromPeriod != null && toPeriod != null) || closureStart.Date < closureEnd.Date)
                                     {
@@ -398,9 +398,9 @@ namespace PelreRa
                                         }
                                         else
                                         {
-                                            //take next day and all possible periodsv
+                                            //take next day and all possible periods
                                             closureStart = closureStart.Date.AddDays(1);
-                                            fromPeriods = allPossiblePeriods;
+                                            fromPeriods = firstPeriods;
                                         }
                                         if (toPeriod != null)
                                         {
@@ -410,7 +410,7 @@ namespace PelreRa
                                         {
                                             //take prev day and all possible periods
                                             closureEnd = closureEnd.Date.AddDays(-1);
-                                            toPeriods = allPossiblePeriods2;
+                                            toPeriods = lastPeriods;
                                         }
                                     }
 
@@ -457,7 +457,7 @@ namespace PelreRa
                                                         date = closureStart.Date,
                                                         roomExternalID = row.row.Field<int>("resource_id"),
                                                         startTimeslotExternalID = fromPeriods.First(),
-                                                        endTimeslotExternalID = allPossiblePeriods2.Last(),
+                                                        endTimeslotExternalID = lastPeriods.Last(),
                                                         description = row.row.Field<string>("Description") + (string.IsNullOrWhiteSpace(row.row.Field<string>("notes")) ? "" : " - " + row.row.Field<string>("notes")),
                                                         externalID = row.row.Field<int>("absence_closure_id")
                                                     });
@@ -478,7 +478,7 @@ namespace PelreRa
                                                     {
                                                         date = closureEnd.Date,
                                                         roomExternalID = row.row.Field<int>("resource_id"),
-                                                        startTimeslotExternalID = allPossiblePeriods.First(),
+                                                        startTimeslotExternalID = firstPeriods.First(),
                                                         endTimeslotExternalID = toPeriods.Last(),
                                                         description = row.row.Field<string>("Description") + (string.IsNullOrWhiteSpace(row.row.Field<string>("notes")) ? "" : " - " + row.row.Field<string>("notes")),
                                                         externalID = row.row.Field<int>("absence_closure_id")
@@ -501,8 +501,8 @@ namespace PelreRa
                                                         {
                                                             date = closureDate.Date,
                                                             roomExternalID = row.row.Field<int>("resource_id"),
-                                                            startTimeslotExternalID = allPossiblePeriods.First(),
-                                                            endTimeslotExternalID = allPossiblePeriods2.Last(),
+                                                            startTimeslotExternalID = firstPeriods.First(),
+                                                            endTimeslotExternalID = lastPeriods.Last(),
                                                             description = row.row.Field<string>("Description") + (string.IsNullOrWhiteSpace(row.row.Field<string>("notes")) ? "" : " - " + row.row.Field<string>("notes")),
                                                             externalID = row.row.Field<int>("absence_closure_id")
                                                         });

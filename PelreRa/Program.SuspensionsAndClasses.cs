@@ -199,9 +199,9 @@ namespace PelreRa
                                     logEntry("Error calling DTC.LoadTimetableChanges: " + ex.Message);
                                 }
 
-                                if (dataSet != null && dataSet.Tables.Contains("Table1") && dataSet.Tables[1].Rows.Count > 0)
+                                if (dataSet != null && dataSet.Tables.Contains("Table1") && dataSet.Tables["Table1"].Rows.Count > 0)
                                 {
-                                    ruleTable = dataSet.Tables[1];
+                                    ruleTable = dataSet.Tables["Table1"];
                                 }
                             }
 
