@@ -608,7 +608,7 @@ namespace PelreRa
                 {
                     tempsearchfolder += "Redirect to " + lookInFile + " for SIMSConnection\n";
 
-                    String redirect = Program.ReadINI("SIMSConnection", "Redirect", lookInFile);
+                    String redirect = ReadINI("SIMSConnection", "Redirect", lookInFile);
                     if (redirect == "")
                     {
                         break;

@@ -502,17 +502,15 @@ namespace PelreRa
             HashSet<string> uniqueClassesTimetable = new HashSet<string>();
             HashSet<string> uniqueClassesOutput = new HashSet<string>();
 
-            int count = 0;
-            int count2 = 0;
+            int numDayNameErrors = 0;
+            int numEventsWithoutDayName = 0;
 
             // CSV debug info (if on)
             String outCSV = "";
-            bool includeComma = false;
             if (debugClasses)
             {
                 logEntry("Class code format: " + classCodeFormat);
                 outCSV = "effectiveDate,period_descr,dayAndWeekName,class_code,staff_initials,staff_name,room_id,base_group_id,classDay,period,start_time,end_time\n";
-                includeComma = true;
             }
 
             do
@@ -612,7 +610,7 @@ namespace PelreRa
 
 
 
-                            string periodDescr = "";
+                            string dayAndWeekName = "";
                             int event_id = 0;
 
                             try
@@ -628,7 +626,7 @@ namespace PelreRa
                                 // try get the day name using the event id
                                 try
                                 {
-                                    periodDescr = (periodIDtoDayMap[event_id]);
+                                    dayAndWeekName = periodIDtoDayMap[event_id];
                                 }
                                 catch (Exception)
                                 {
@@ -636,14 +634,14 @@ namespace PelreRa
                             }
 
 
-                            if (periodDescr == "")
+                            if (dayAndWeekName == "")
                             {
                                 // check by "period_descr" text matching if the period could not be mapped to a day using period ID (eventID)
-                                periodDescr = getSIMSDayName(period_descr);
+                                dayAndWeekName = getSIMSDayName(period_descr);
 
-                                if (count2++ < 10)
+                                if (numEventsWithoutDayName++ < 10)
                                 {
-                                    logEntry("Found no day name for eventID '{0}', Period '{1}', check by period_descr returned '{2}'", event_id, period_descr, periodDescr);
+                                    logEntry("Found no day name for eventID '{0}', Period '{1}', check by period_descr returned '{2}'", event_id, period_descr, dayAndWeekName);
                                 }
                             }
 
@@ -654,14 +652,14 @@ namespace PelreRa
 
                             try
                             {
-                                day = dayMap[periodDescr];
+                                day = dayMap[dayAndWeekName];
                             }
                             catch (KeyNotFoundException)
                             {
-                                if (count++ < 10)
+                                if (numDayNameErrors++ < 10)
                                 {
-                                    Console.WriteLine("Error: could not find day called '" + periodDescr + "'. This is normal if the sync is running for the first time. If not, please contact support.");
-                                    logEntry("Error running doDayMapping: '" + periodDescr + "' was not found in dayMap. Period: " + period_descr);
+                                    Console.WriteLine("Error: could not find day called '" + dayAndWeekName + "'. This is normal if the sync is running for the first time. If not, please contact support.");
+                                    logEntry("Error running doDayMapping: '" + dayAndWeekName + "' was not found in dayMap. Period: " + period_descr);
                                 }
 
 
@@ -712,14 +710,14 @@ namespace PelreRa
                                     }
                                     timetable.Add(c);
 
-                                    if (includeComma)
+                                    if (debugClasses)
                                     {
-                                        outCSV += effectiveDate + "," + period_descr + "," + periodDescr + "," + class_descr + "," + staff_initials + "," + staff_name + "," + room_id + "," + class_id + "," + day + "," + periodID + "," + start_time + "," + end_time + "\n";
+                                        outCSV += effectiveDate + "," + period_descr + "," + dayAndWeekName + "," + class_descr + "," + staff_initials + "," + staff_name + "," + room_id + "," + class_id + "," + day + "," + periodID + "," + start_time + "," + end_time + "\n";
                                     }
                                 }
                             }
                         }
-                        else if (Program.mLANREROSysname == "somethinghere")
+                        else if (mLANREROSysname == "somethinghere")
                         {
                             logEntry("Non Unique Class: period_descr '{0}', day name '{1}', class_code '{2}'", detail["period_descr"].ToString(), getSIMSDayName(detail["period_descr"].ToString()), detail["class_descr"].ToString());
                         }
@@ -732,7 +730,7 @@ namespace PelreRa
                 effectiveDate = effectiveDate.AddDays(1);
             } while (timetable.Count == 0 && effectiveDate < effectiveDateStart.AddDays(10));
 
-            if (includeComma)
+            if (debugClasses)
             {
                 logEntry("timetableDebugOutCSV:\n" + outCSV);
             }
