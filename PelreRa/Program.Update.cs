@@ -16,7 +16,7 @@ namespace PelreRa
             {
                 client.setClientVersion(Application.ProductVersion);
             }
-            catch (Exception e)
+            catch (Exception)
             {
                 //Annoyingly, there is no way to reset the underlying channel once it has been abort()ed
                 //Instead, create a new complete client.
@@ -112,27 +112,27 @@ namespace PelreRa
             }
 
 
-            Version ourLatestClientTestVersion = new Version(client.getLatestVersion());
+            Version latestClientVersion = new Version(client.getLatestVersion());
             Version currentVersion = new Version(Application.ProductVersion);
 
-            if (ourLatestClientTestVersion > currentVersion)
+            if (latestClientVersion > currentVersion)
             {
                 //There is a new version available - download it.
                 Console.WriteLine("A newer verison (" + client.getLatestVersion() + ") is available, automatically installing update");
                 logEntry("New version is available - " + client.getLatestVersion() + ", downloading update");
                 Console.WriteLine("Downloading new SIMS Client...");
-                using (System.Net.WebClient Client = new System.Net.WebClient())
+                using (System.Net.WebClient webClient = new System.Net.WebClient())
                 {
                     try
                     {
-                        Client.DownloadFile("https://updates.vendor.example/SIMSClient/Room Booking System SIMS Client.exe",
-                            System.IO.Path.Combine(Application.StartupPath, "SIMSClient" + ourLatestClientTestVersion.ToString() + ".exe"));
+                        webClient.DownloadFile("https://updates.vendor.example/SIMSClient/Room Booking System SIMS Client.exe",
+                            System.IO.Path.Combine(Application.StartupPath, "SIMSClient" + latestClientVersion.ToString() + ".exe"));
 
-                            Client.DownloadFile("https://updates.vendor.example/SIMSClient/Settings.dll", 
-                            System.IO.Path.Combine(Application.StartupPath, "Settings" + ourLatestClientTestVersion.ToString() + ".dll"));
+                            webClient.DownloadFile("https://updates.vendor.example/SIMSClient/Settings.dll", 
+                            System.IO.Path.Combine(Application.StartupPath, "Settings" + latestClientVersion.ToString() + ".dll"));
 
-                        Client.DownloadFile("https://updates.vendor.example/SIMSClient/Room Booking System SIMS Client.exe.config.txt",
-                        System.IO.Path.Combine(Application.StartupPath, "SIMSClient" + ourLatestClientTestVersion.ToString() + ".exe.config"));
+                        webClient.DownloadFile("https://updates.vendor.example/SIMSClient/Room Booking System SIMS Client.exe.config.txt",
+                        System.IO.Path.Combine(Application.StartupPath, "SIMSClient" + latestClientVersion.ToString() + ".exe.config"));
                     }
                     catch (Exception e)
                     {
@@ -143,41 +143,41 @@ namespace PelreRa
                     }
                 }
                 logEntry("Downloaded new version, checking it is signed...");
-                if (!isFileSignedByLANRERO(System.IO.Path.Combine(Application.StartupPath, "SIMSClient" + ourLatestClientTestVersion.ToString() + ".exe"))
-                    || !isFileSignedByLANRERO(System.IO.Path.Combine(Application.StartupPath, "Settings" + ourLatestClientTestVersion.ToString() + ".dll")))
+                if (!isFileSignedByLANRERO(System.IO.Path.Combine(Application.StartupPath, "SIMSClient" + latestClientVersion.ToString() + ".exe"))
+                    || !isFileSignedByLANRERO(System.IO.Path.Combine(Application.StartupPath, "Settings" + latestClientVersion.ToString() + ".dll")))
                 {
                     logEntry("The downloaded files are not signed, deleting...");
-                    if (System.IO.File.Exists(System.IO.Path.Combine(Application.StartupPath, "SIMSClient" + ourLatestClientTestVersion.ToString() + ".exe")))
+                    if (System.IO.File.Exists(System.IO.Path.Combine(Application.StartupPath, "SIMSClient" + latestClientVersion.ToString() + ".exe")))
                     {
                         try
                         {
-                            System.IO.File.Delete(System.IO.Path.Combine(Application.StartupPath, "SIMSClient" + ourLatestClientTestVersion.ToString() + ".exe"));
+                            System.IO.File.Delete(System.IO.Path.Combine(Application.StartupPath, "SIMSClient" + latestClientVersion.ToString() + ".exe"));
                         }
                         catch (Exception e)
                         {
-                            logEntry("Error deleting SIMSClient" + ourLatestClientTestVersion.ToString() + ".exe: " + e.Message);
+                            logEntry("Error deleting SIMSClient" + latestClientVersion.ToString() + ".exe: " + e.Message);
                         }
                     }
-                    if (System.IO.File.Exists(System.IO.Path.Combine(Application.StartupPath, "SIMSClient" + ourLatestClientTestVersion.ToString() + ".exe.config")))
+                    if (System.IO.File.Exists(System.IO.Path.Combine(Application.StartupPath, "SIMSClient" + latestClientVersion.ToString() + ".exe.config")))
                     {
                         try
                         {
-                            System.IO.File.Delete(System.IO.Path.Combine(Application.StartupPath, "SIMSClient" + ourLatestClientTestVersion.ToString() + ".exe.config"));
+                            System.IO.File.Delete(System.IO.Path.Combine(Application.StartupPath, "SIMSClient" + latestClientVersion.ToString() + ".exe.config"));
                         }
                         catch (Exception e)
                         {
-                            logEntry("Error deleting SIMSClient" + ourLatestClientTestVersion.ToString() + ".exe.config: " + e.Message);
+                            logEntry("Error deleting SIMSClient" + latestClientVersion.ToString() + ".exe.config: " + e.Message);
                         }
                     }
-                    if (System.IO.File.Exists(System.IO.Path.Combine(Application.StartupPath, "Settings" + ourLatestClientTestVersion.ToString() + ".dll")))
+                    if (System.IO.File.Exists(System.IO.Path.Combine(Application.StartupPath, "Settings" + latestClientVersion.ToString() + ".dll")))
                     {
                         try
                         {
-                            System.IO.File.Delete(System.IO.Path.Combine(Application.StartupPath, "Settings" + ourLatestClientTestVersion.ToString() + ".dll"));
+                            System.IO.File.Delete(System.IO.Path.Combine(Application.StartupPath, "Settings" + latestClientVersion.ToString() + ".dll"));
                         }
                         catch (Exception e)
                         {
-                            logEntry("Error deleting Settings" + ourLatestClientTestVersion.ToString() + ".dll: " + e.Message);
+                            logEntry("Error deleting Settings" + latestClientVersion.ToString() + ".dll: " + e.Message);
                         }
                     }                    
                     logEntry("Deleted!");
@@ -210,7 +210,7 @@ namespace PelreRa
                     }
                     try
                     {
-                        System.IO.File.Move(System.IO.Path.Combine(Application.StartupPath, "SIMSClient" + ourLatestClientTestVersion + ".exe"), Application.ExecutablePath);
+                        System.IO.File.Move(System.IO.Path.Combine(Application.StartupPath, "SIMSClient" + latestClientVersion + ".exe"), Application.ExecutablePath);
                     }
                     catch (Exception e2)
                     {
@@ -218,7 +218,7 @@ namespace PelreRa
                         Thread.Sleep(3000);
                         try
                         {
-                            System.IO.File.Move(System.IO.Path.Combine(Application.StartupPath, "SIMSClient" + ourLatestClientTestVersion + ".exe"), Application.ExecutablePath);
+                            System.IO.File.Move(System.IO.Path.Combine(Application.StartupPath, "SIMSClient" + latestClientVersion + ".exe"), Application.ExecutablePath);
                         }
                         catch (Exception e3)
                         {
@@ -246,7 +246,7 @@ namespace PelreRa
                     }
                     try
                     {
-                        System.IO.File.Move(System.IO.Path.Combine(Application.StartupPath, "SIMSClient" + ourLatestClientTestVersion + ".exe.config"), Application.ExecutablePath + ".config");
+                        System.IO.File.Move(System.IO.Path.Combine(Application.StartupPath, "SIMSClient" + latestClientVersion + ".exe.config"), Application.ExecutablePath + ".config");
                     }
                     catch (Exception e2)
                     {
@@ -254,7 +254,7 @@ namespace PelreRa
                         Thread.Sleep(3000);
                         try
                         {
-                            System.IO.File.Move(System.IO.Path.Combine(Application.StartupPath, "SIMSClient" + ourLatestClientTestVersion + ".exe.config"), Application.ExecutablePath + ".config");
+                            System.IO.File.Move(System.IO.Path.Combine(Application.StartupPath, "SIMSClient" + latestClientVersion + ".exe.config"), Application.ExecutablePath + ".config");
                         }
                         catch (Exception e3)
                         {
@@ -269,12 +269,12 @@ namespace PelreRa
                     {
                         currentSettingsVersion = System.Reflection.AssemblyName.GetAssemblyName(System.IO.Path.Combine(Application.StartupPath, "Settings.dll")).Version;
                     }
-                    catch (Exception e1) { }
+                    catch (Exception) { }
                     try
                     {
-                        newSettingsVersion = System.Reflection.AssemblyName.GetAssemblyName(System.IO.Path.Combine(Application.StartupPath, "Settings" + ourLatestClientTestVersion + ".dll")).Version;
+                        newSettingsVersion = System.Reflection.AssemblyName.GetAssemblyName(System.IO.Path.Combine(Application.StartupPath, "Settings" + latestClientVersion + ".dll")).Version;
                     }
-                    catch (Exception e1) { }
+                    catch (Exception) { }
 
                     if (newSettingsVersion > currentSettingsVersion)
                     {
@@ -290,7 +290,7 @@ namespace PelreRa
                         }
                         try
                         {
-                            System.IO.File.Move(System.IO.Path.Combine(Application.StartupPath, "Settings" + ourLatestClientTestVersion + ".dll"), System.IO.Path.Combine(Application.StartupPath, "Settings.dll"));
+                            System.IO.File.Move(System.IO.Path.Combine(Application.StartupPath, "Settings" + latestClientVersion + ".dll"), System.IO.Path.Combine(Application.StartupPath, "Settings.dll"));
                         }
                         catch (Exception e2)
                         {
@@ -300,16 +300,16 @@ namespace PelreRa
                     }
                     else
                     {
-                        logEntry("There has been no update to settings.dll, removing Settings" + ourLatestClientTestVersion + ".dll");
-                        if (System.IO.File.Exists(System.IO.Path.Combine(Application.StartupPath, "Settings" + ourLatestClientTestVersion + ".dll")))
+                        logEntry("There has been no update to settings.dll, removing Settings" + latestClientVersion + ".dll");
+                        if (System.IO.File.Exists(System.IO.Path.Combine(Application.StartupPath, "Settings" + latestClientVersion + ".dll")))
                         {
                             try
                             {
-                                System.IO.File.Delete(System.IO.Path.Combine(Application.StartupPath, "Settings" + ourLatestClientTestVersion + ".dll"));
+                                System.IO.File.Delete(System.IO.Path.Combine(Application.StartupPath, "Settings" + latestClientVersion + ".dll"));
                             }
                             catch (Exception e)
                             {
-                                logEntry("Error deleting Settings" + ourLatestClientTestVersion + ".dll: " + e.Message);
+                                logEntry("Error deleting Settings" + latestClientVersion + ".dll: " + e.Message);
                             }
                         }
                     }
@@ -336,11 +336,11 @@ namespace PelreRa
             Version currentConfigAppVersion = new Version("0.0.0.0");
             try
             {
-                currentConfigAppVersion = new Version(System.Reflection.AssemblyName.GetAssemblyName(
+                currentConfigAppVersion = System.Reflection.AssemblyName.GetAssemblyName(
                     System.IO.Path.Combine(Application.StartupPath, "ClientConfig.exe")
-                    ).Version.ToString());
+                    ).Version;
             }
-            catch (Exception e) { }
+            catch (Exception) { }
             if (System.IO.File.Exists(System.IO.Path.Combine(Application.StartupPath, "ClientConfig.exe.old")))
             {
                 try
@@ -358,11 +358,11 @@ namespace PelreRa
                 Console.WriteLine("A newer verison (" + client.getConfigAppLatestVersion() + ") of the configuration app is available, automatically installing update");
                 logEntry("New version of config app is available - " + client.getConfigAppLatestVersion() + ", downloading update");
                 Console.WriteLine("Downloading new Config App...");
-                using (System.Net.WebClient Client = new System.Net.WebClient())
+                using (System.Net.WebClient webClient = new System.Net.WebClient())
                 {
                     try
                     {
-                        Client.DownloadFile("https://updates.vendor.example/SIMSClient/ClientConfig.exe",
+                        webClient.DownloadFile("https://updates.vendor.example/SIMSClient/ClientConfig.exe",
                             System.IO.Path.Combine(Application.StartupPath, "NewClientConfig.exe"));
                     }
                     catch (Exception e)
@@ -413,11 +413,11 @@ namespace PelreRa
             if (!System.IO.File.Exists(System.IO.Path.Combine(Application.StartupPath, "ClientConfig.exe.config")))
             {
                 Console.WriteLine("Downloading Config App Config File...");
-                using (System.Net.WebClient Client = new System.Net.WebClient())
+                using (System.Net.WebClient webClient = new System.Net.WebClient())
                 {
                     try
                     {
-                        Client.DownloadFile("https://updates.vendor.example/SIMSClient/ClientConfig.exe.config.txt",
+                        webClient.DownloadFile("https://updates.vendor.example/SIMSClient/ClientConfig.exe.config.txt",
                             System.IO.Path.Combine(Application.StartupPath, "ClientConfig.exe.config"));
                     }
                     catch (Exception e)
@@ -438,15 +438,15 @@ namespace PelreRa
             {
                 currentReportDate = System.IO.File.GetLastWriteTime(tempReportLocation);
             }
-            catch (Exception e) { }
+            catch (Exception) { }
             if (newReportDate > currentReportDate)
             {
                 //Download new file
-                using (System.Net.WebClient Client = new System.Net.WebClient())
+                using (System.Net.WebClient webClient = new System.Net.WebClient())
                 {
                     try
                     {
-                        Client.DownloadFile("https://updates.vendor.example/SIMSClient/Room Booking System.RptDef",
+                        webClient.DownloadFile("https://updates.vendor.example/SIMSClient/Room Booking System.RptDef",
                             System.IO.Path.Combine(Application.StartupPath, "Room Booking System.RptDef"));
                         Console.WriteLine("Downloaded new report definition");
                         logEntry("Downloaded new report definition");
