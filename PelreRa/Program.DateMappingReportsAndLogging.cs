@@ -26,7 +26,6 @@ using System.Xml;
 using System.Diagnostics;
 
 using System.ServiceModel;
-using System.Security.Cryptography.X509Certificates;
 
 using PelreRa.RBSTimetableAPI;
 using PelreRa.Update;
@@ -147,13 +146,10 @@ namespace PelreRa
             // Detection for this is when two consequtive dates are the same
             // day name. NB: this will not work if this was year wraps around.
 
-            // Map TimetableDayName to prevailing LANRERO day integer order
-            Dictionary<String, int> tempLanreroDayOrderMap = dayNameOrderMap;
-
-            var tempTimetableWeeks = from e in xmlTTDays.Descendants("CalendarDay")
-                                     where !e.Element("TimetableDayName").IsEmpty && !e.Element("CalendarDate").IsEmpty &&
-                                     DateTime.Parse(e.Element("CalendarDate").Value) >= DateTime.Today
-                                     select e;
+            var timetableDays = from e in xmlTTDays.Descendants("CalendarDay")
+                                where !e.Element("TimetableDayName").IsEmpty && !e.Element("CalendarDate").IsEmpty &&
+                                DateTime.Parse(e.Element("CalendarDate").Value) >= DateTime.Today
+                                select e;
 
             DateTime lastDateTime = new DateTime(1900, 1, 1);
             DateTime termStartDateTime = new DateTime(1900, 1, 1);
@@ -164,7 +160,7 @@ namespace PelreRa
 
             String termStartDayName = "";
             int numDayNameErrors = 0;
-            foreach (XElement xe in tempTimetableWeeks)
+            foreach (XElement xe in timetableDays)
             {
                 thisDayName = xe.Element("TimetableDayName").Value;
                 thisDateTime = DateTime.Parse(xe.Element("CalendarDate").Value);
@@ -174,7 +170,7 @@ namespace PelreRa
                     int lanreroDay = -1;
                     try
                     {
-                        lanreroDay = tempLanreroDayOrderMap[thisDayName];
+                        lanreroDay = dayNameOrderMap[thisDayName];
                     }
                     catch (KeyNotFoundException)
                     {
@@ -203,15 +199,15 @@ namespace PelreRa
                     // create term start/end
                     // Calculate Term Time Dates based on the LANRERO Day maps
                     if (lastDayName == "") lastDayName = thisDayName;
-                    if (tempLanreroDayOrderMap[thisDayName] !=
-                        nextTermDay(tempLanreroDayOrderMap, tempLanreroDayOrderMap[lastDayName], 1) ||
+                    if (dayNameOrderMap[thisDayName] !=
+                        nextTermDay(dayNameOrderMap, dayNameOrderMap[lastDayName], 1) ||
                         !DateTime.Equals(thisDateTime, lastDateTime.AddDays(1)))
                     {
                         // short circuit here for weekend reported as month thru fri ... nothing a bit of sense 
                         // cannot sort out here can save for client to fudge....lat night to close it off
                         // LEAVE IN thou as nothing else is close to being accurate, say thursday month thru friday friday went to monday
                         if (thisDateTime.DayOfWeek == DayOfWeek.Monday && lastDateTime.DayOfWeek == DayOfWeek.Friday 
-                            &&  tempLanreroDayOrderMap[thisDayName] == nextTermDay(tempLanreroDayOrderMap, tempLanreroDayOrderMap[lastDayName], 3))
+                            &&  dayNameOrderMap[thisDayName] == nextTermDay(dayNameOrderMap, dayNameOrderMap[lastDayName], 3))
                         {
                         }
                         else
@@ -223,7 +219,7 @@ namespace PelreRa
                                 t.description = "Term";
                                 t.start = termStartDateTime;
                                 t.end = lastDateTime;
-                                t.startDay = tempLanreroDayOrderMap[termStartDayName];
+                                t.startDay = dayNameOrderMap[termStartDayName];
                                 termsToSend.Add(t);
                             }
                             // We've hit a new term
@@ -243,7 +239,7 @@ namespace PelreRa
                 t.description = "Term";
                 t.start = termStartDateTime;
                 t.end = lastDateTime;
-                t.startDay = tempLanreroDayOrderMap[termStartDayName];
+                t.startDay = dayNameOrderMap[termStartDayName];
                 termsToSend.Add(t);
             }
 
@@ -579,7 +575,7 @@ namespace PelreRa
         public static String ReadINI(String section, String key, String file)
         {
             StringBuilder retVal = new StringBuilder(255);
-            int i = GetPrivateProfileString(section, key, "", retVal, 255,
+            GetPrivateProfileString(section, key, "", retVal, 255,
               file);
 
             return retVal.ToString();
