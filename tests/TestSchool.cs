@@ -11,7 +11,7 @@ public class TestSchool
 {
     public const string Database = "school", User = "admin";
     public static readonly string[] Days = { "Mon A", "Tue A", "Wed A", "Thu A", "Fri A", "Mon B", "Tue B", "Wed B", "Thu B", "Fri B" };
-    public static readonly DateTime Today = DateTime.Today;
+    public static readonly DateTime Today = TodayAwayFromMidnight();
     // The next Monday, in week A; the suspensions and cover are on the Tuesday after, the closure from Monday to Wednesday.
     public static readonly DateTime Monday = Today.AddDays(1).NextWeekDay(DayOfWeek.Monday);
     public readonly string Server = Harness.NewFolder("school");
@@ -63,6 +63,14 @@ public class TestSchool
         AddCover(70, tuesday.AddHours(10));
         Add("Closure", "absence_closure_id", 80, "resource_id", 1, "start_date", Monday.AddHours(10), "end_date", Monday.AddDays(2).AddHours(10).AddMinutes(50),
             "IsAbsent", false, "Description", "Flood", "notes", "Burst pipe");
+    }
+
+    // The program reads the clock itself: a run begun close to midnight waits for the new day, so its dates and the school's stay alike.
+    static DateTime TodayAwayFromMidnight()
+    {
+        TimeSpan left = DateTime.Today.AddDays(1) - DateTime.Now;
+        if (left < TimeSpan.FromMinutes(10)) System.Threading.Thread.Sleep(left + TimeSpan.FromSeconds(1));
+        return DateTime.Today;
     }
 
     public static string DayName(DateTime date)
